@@ -66,7 +66,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
         }
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern IntPtr SetupDiGetClassDevs(ref Guid ClassGuid, uint Enumerator, IntPtr HwndParent, USBAudio.DIGCF Flags);
+        internal static extern IntPtr SetupDiGetClassDevs(ref Guid ClassGuid, uint Enumerator, IntPtr HwndParent, USBAudio.DIGCF Flags);
 
         [DllImport("setupapi.dll", SetLastError = true)]
         public static extern bool SetupDiEnumDeviceInfo(IntPtr deviceInfoSet, uint memberIndex, out SP_DEVINFO_DATA deviceInfoData);
@@ -87,7 +87,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
                         );
 
         [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Auto)]
-        static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
+        internal static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
 
         [DllImport("setupapi.dll", SetLastError = true)]
         public static extern int CM_Get_Device_ID_Size(out int pulLen, uint dnDevInst, int flags = 0);
