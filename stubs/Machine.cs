@@ -61,6 +61,9 @@ namespace Stubs
         [DllImport("setupapi.dll")]
         static extern void MachineRemoveNode(uint devInst);
 
+        /// <summary>
+        /// Adds a node of the setup class classGuid; with interfacePath it exposes the HID interface.
+        /// </summary>
         static uint AddNode(uint parent, string classGuid, string deviceId, string interfacePath = null)
         {
             Guid setupClass = new Guid(classGuid);
