@@ -8,18 +8,17 @@ using Xunit;
 
 public class DeviceTests : MachineTest
 {
+    readonly List<string> events = new List<string>();
+
     /// <summary>
     /// The first device of the collection after Initialize, its events written into events.
     /// </summary>
-    static GigasetH41AudioDevice Listed(List<string> events = null)
+    GigasetH41AudioDevice Listed()
     {
         var device = (GigasetH41AudioDevice)Initialized().Item(1);
-        if (events != null)
-        {
-            device.OnHook += (hookOff, mode) => events.Add($"OnHook({hookOff}, {mode})");
-            device.OnMute += muted => events.Add($"OnMute({muted})");
-            device.OnRejectCall += () => events.Add("OnRejectCall");
-        }
+        device.OnHook += (hookOff, mode) => events.Add($"OnHook({hookOff}, {mode})");
+        device.OnMute += muted => events.Add($"OnMute({muted})");
+        device.OnRejectCall += () => events.Add("OnRejectCall");
         return device;
     }
 
@@ -65,8 +64,7 @@ public class DeviceTests : MachineTest
     public void Buttons_raise_the_client_events()
     {
         var headset = Plug("0001");
-        var events = new List<string>();
-        var device = Listed(events);
+        var device = Listed();
         device.Open();
 
         headset.SendInputReport(0x02, 0x01, 0x00, 0x02);
@@ -136,8 +134,7 @@ public class DeviceTests : MachineTest
     public void Dispose_clears_the_indicators_and_closes_the_channel()
     {
         var headset = Plug("0001");
-        var events = new List<string>();
-        var device = Listed(events);
+        var device = Listed();
         device.Open();
         device.SetRinger(true, true);
 
@@ -153,8 +150,7 @@ public class DeviceTests : MachineTest
     public void Button_rules()
     {
         var headset = Plug("0001");
-        var events = new List<string>();
-        var device = Listed(events);
+        var device = Listed();
         device.Open();
 
         // Reject fires on the press, not on the release.
@@ -186,8 +182,7 @@ public class DeviceTests : MachineTest
         var headset = Plug("0001");
         headset.InputReportLength = 3;
         headset.OutputReportLength = 3;
-        var events = new List<string>();
-        var device = Listed(events);
+        var device = Listed();
         device.Open();
 
         headset.SendInputReport(0x02, 0x89, 0x00, 0x02);
