@@ -275,16 +275,16 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
         {
             if (sc == SoundChannel.SC_PRIMARY)
             {
-                if (null != captureControl)
+                if (null != renderControl)
                 {
-                    return captureControl.GUIDAsString;
+                    return renderControl.GUIDAsString;
                 }
             }
             else if (sc < SoundChannel.SC_MAXIMUM)
             {
-                if (null != renderControl)
+                if (null != captureControl)
                 {
-                    return renderControl.GUIDAsString;
+                    return captureControl.GUIDAsString;
                 }
             }
 

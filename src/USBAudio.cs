@@ -151,7 +151,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
 
                 // A substring match, so the instance ID only has to appear somewhere in the
                 // property text.
-                if(_deviceId.ToUpper().Contains(pnp_device.ToUpper()))
+                if(null != _deviceId && _deviceId.ToUpper().Contains(pnp_device.ToUpper()))
                 {
                     guid = new Guid(_Guid);
                     device_name = _friendlyName;
@@ -204,42 +204,47 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
             // DIGCF_PRESENT limits the set to devices currently attached.
             hDevInfo = SetupDiGetClassDevs(ref mediaclass, 0, IntPtr.Zero, DIGCF.DIGCF_PRESENT);
 
-            // The loop ends at the first index for which SetupDiEnumDeviceInfo returns false.
-            for (uint i = 0; USBAudio.SetupDiEnumDeviceInfo(hDevInfo, i, out devInfo); i++)
+            try
             {
-                int CR_SUCCESS = 0x00;
-                int CM_LOCATE_DEVNODE_NORMAL = 0x00;
+                // The loop ends at the first index for which SetupDiEnumDeviceInfo returns false.
+                for (uint i = 0; USBAudio.SetupDiEnumDeviceInfo(hDevInfo, i, out devInfo); i++)
+                {
+                    int CR_SUCCESS = 0x00;
+                    int CM_LOCATE_DEVNODE_NORMAL = 0x00;
 
-                int ParentDevInst = 0;
-                int ret;
+                    int ParentDevInst = 0;
+                    int ret;
 
-                ret = USBAudio.CM_Get_Parent(out ParentDevInst, (int)devInfo.devInst, CM_LOCATE_DEVNODE_NORMAL);
-                if (CR_SUCCESS != ret) {  continue; }
+                    ret = USBAudio.CM_Get_Parent(out ParentDevInst, (int)devInfo.devInst, CM_LOCATE_DEVNODE_NORMAL);
+                    if (CR_SUCCESS != ret) {  continue; }
 
-                // Only children of the given USB node count, so audio functions of other devices
-                // are skipped.
-                if(ParentDevInst != ParentInst) { continue; }
+                    // Only children of the given USB node count, so audio functions of other devices
+                    // are skipped.
+                    if(ParentDevInst != ParentInst) { continue; }
 
-                int pulLen;
-                ret = USBAudio.CM_Get_Device_ID_Size(out pulLen, devInfo.devInst);
-                if (CR_SUCCESS != ret) { continue; }
+                    int pulLen;
+                    ret = USBAudio.CM_Get_Device_ID_Size(out pulLen, devInfo.devInst);
+                    if (CR_SUCCESS != ret) { continue; }
 
-                // The ID string is built from exactly pulLen characters of this buffer.
-                char[] buffer = new char[pulLen];
-                ret = USBAudio.CM_Get_Device_ID(devInfo.devInst, buffer, pulLen, 0);
-                if (CR_SUCCESS != ret) {  continue; }
+                    // The ID string is built from exactly pulLen characters of this buffer.
+                    char[] buffer = new char[pulLen];
+                    ret = USBAudio.CM_Get_Device_ID(devInfo.devInst, buffer, pulLen, 0);
+                    if (CR_SUCCESS != ret) {  continue; }
 
-                string pnp_device = new string(buffer);
+                    string pnp_device = new string(buffer);
 
-                // device_info is a struct, so Add stores a copy and later iterations do not alter
-                // entries already in the list.
-                if (GetAudioDeviceGuid(ref pnp_device, out device_info.Render, out device_info.Capture, out device_info.device_name))
-                    device_list.Add(device_info);
+                    // device_info is a struct, so Add stores a copy and later iterations do not alter
+                    // entries already in the list.
+                    if (GetAudioDeviceGuid(ref pnp_device, out device_info.Render, out device_info.Capture, out device_info.device_name))
+                        device_list.Add(device_info);
+                }
             }
-
-            // Frees the set from SetupDiGetClassDevs after the loop, whether or not anything
-            // matched.
-            USBAudio.SetupDiDestroyDeviceInfoList(hDevInfo);
+            finally
+            {
+                // Frees the set from SetupDiGetClassDevs after the loop, whether or not anything
+                // matched, and when the loop throws.
+                USBAudio.SetupDiDestroyDeviceInfoList(hDevInfo);
+            }
 
             if (device_list.Count == 0)
                 return null;

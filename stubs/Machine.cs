@@ -55,6 +55,12 @@ namespace Stubs
     {
         internal static readonly List<Headset> Plugged = new List<Headset>();
 
+        /// <summary>
+        /// Names of the active audio endpoints of no USB device (a virtual sound card): they have no
+        /// container id.
+        /// </summary>
+        public static readonly List<string> VirtualEndpoints = new List<string>();
+
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode)]
         static extern uint MachineAddNode(uint parent, ref Guid classGuid, string deviceId, ref Guid interfaceClassGuid, string interfacePath);
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using IpPbx.Client.AudioDevices.SDK;
 using IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41;
+using Stubs;
 using Xunit;
 
 public class CollectionTests : MachineTest
@@ -11,6 +12,8 @@ public class CollectionTests : MachineTest
         var first = Plug("0001");
         var second = Plug("0002");
         Plug("0003", vendorId: 0x0b0e);
+        // An endpoint without a container id does not stop the scan.
+        Machine.VirtualEndpoints.Add("Virtual Cable");
 
         var collection = Initialized();
 
@@ -22,7 +25,7 @@ public class CollectionTests : MachineTest
         Assert.All(devices, d => Assert.Equal("Gigaset ION (Speakers (Gigaset ION))", d.FriendlyName));
         Assert.Equal(
             new[] { first, second }.Select(h => h.RenderGuid.ToString("B") + h.CaptureGuid.ToString("B")).OrderBy(s => s),
-            devices.Select(d => d.GetSoundChannelID(SoundChannel.SC_SECONDARY) + d.GetSoundChannelID(SoundChannel.SC_PRIMARY)).OrderBy(s => s));
+            devices.Select(d => d.GetSoundChannelID(SoundChannel.SC_PRIMARY) + d.GetSoundChannelID(SoundChannel.SC_SECONDARY)).OrderBy(s => s));
     }
 
     [Fact]

@@ -89,8 +89,8 @@ public class DeviceTests : MachineTest
         Assert.Equal("Gigaset ION (Speakers (Gigaset ION))", device.FriendlyName);
         Assert.Equal(75, device.GetDefaultVolume(AudioMode.AM_HANDSET, SoundChannel.SC_PRIMARY));
         Assert.Equal(50, device.GetDefaultVolume(AudioMode.AM_HANDSET, SoundChannel.SC_SECONDARY));
-        Assert.Equal(headset.CaptureGuid.ToString("B"), device.GetSoundChannelID(SoundChannel.SC_PRIMARY));
-        Assert.Equal(headset.RenderGuid.ToString("B"), device.GetSoundChannelID(SoundChannel.SC_SECONDARY));
+        Assert.Equal(headset.RenderGuid.ToString("B"), device.GetSoundChannelID(SoundChannel.SC_PRIMARY));
+        Assert.Equal(headset.CaptureGuid.ToString("B"), device.GetSoundChannelID(SoundChannel.SC_SECONDARY));
         Assert.Equal("", device.GetSoundChannelID(SoundChannel.SC_MAXIMUM));
 
         controls.Initialize("Gigaset ION");

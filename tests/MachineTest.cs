@@ -34,6 +34,7 @@ public abstract class MachineTest : IDisposable
         {
             Machine.Unplug(headset);
         }
+        Machine.VirtualEndpoints.Clear();
     }
 
     protected static GigasetH41AudioDeviceCollection Initialized()

@@ -1,6 +1,6 @@
 // Replacement for the CoreAudioApi wrapper of Windows Core Audio endpoints: only the members that
-// USBAudio calls. The endpoints are those of the headsets plugged into the stand-in machine
-// (stubs/Machine.cs), one render and one capture endpoint each, all active.
+// USBAudio calls. The endpoints are those of the stand-in machine (stubs/Machine.cs): its virtual
+// ones, then one render and one capture endpoint of each plugged headset, all active.
 using System;
 using System.Collections.Generic;
 using Stubs;
@@ -57,6 +57,13 @@ namespace CoreAudioApi
         public MMDeviceCollection EnumerateAudioEndPoints(EDataFlow dataFlow, EDeviceState dwStateMask)
         {
             MMDeviceCollection endpoints = new MMDeviceCollection();
+            foreach (string name in Machine.VirtualEndpoints)
+            {
+                MMDevice endpoint = new MMDevice();
+                endpoint.Properties.Add("b3f8fa53-0004-438e-9003-51a46e139bfc", 6, name);
+                endpoint.Properties.Add("1da5d803-d492-4edd-8c23-e0c0ffee7f0e", 4, Guid.NewGuid().ToString("B"));
+                endpoints.devices.Add(endpoint);
+            }
             foreach (Headset headset in Machine.Plugged)
             {
                 MMDevice endpoint = new MMDevice();
