@@ -112,7 +112,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
                             
                             if (null != ctrl)
                             {
-                                if (ctrl.DataFlow == AudioDeviceDataFlow.adfRender && ctrl.GUID == UsbDeviceInfo.reander)
+                                if (ctrl.DataFlow == AudioDeviceDataFlow.adfRender && ctrl.GUID == UsbDeviceInfo.render)
                                 {
                                     render = ctrl;
 
