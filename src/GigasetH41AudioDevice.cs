@@ -88,7 +88,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
            }
        }
 
-       public string get_control_name
+       public string ControlPath
        {
            get
            {

@@ -31,7 +31,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
 
             foreach (GigasetH41AudioDevice d in this.audioDeviceList)
             {
-                if (d.get_control_name == device_info.hid_path)
+                if (d.ControlPath == device_info.hid_path)
                 {
                     device = d;
                     return true;
@@ -55,7 +55,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
 
                 foreach (USBDevice.USBDeviceInfo UsbDeviceInfo in UsbDeviceSet)
                 {
-                    if (d.get_control_name == UsbDeviceInfo.hid_path)
+                    if (d.ControlPath == UsbDeviceInfo.hid_path)
                     {
                         find = true;
                     }
@@ -63,7 +63,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
 
                 if (false == find)
                 {
-                    Trace(string.Format("Remove Device {0}", d.get_control_name));
+                    Trace(string.Format("Remove Device {0}", d.ControlPath));
                     this.audioDeviceList.Remove(d);
                 }
             }

@@ -48,7 +48,7 @@ public class CollectionTests : MachineTest
         Unplug(first);
         collection.DeviceChangedEvent();
         Assert.Equal(1, collection.Count);
-        Assert.Equal(second.HidPath, ((GigasetH41AudioDevice)collection.Item(1)).get_control_name);
+        Assert.Equal(second.HidPath, ((GigasetH41AudioDevice)collection.Item(1)).ControlPath);
 
         Unplug(second);
         collection.DeviceChangedEvent();
