@@ -182,13 +182,10 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
 
                if ((diff & (uint)CONTROL_BIT_FILED.HOOK_SWITCH_E) != 0 || ((control_device_state & (uint)DEVICE_STATE_BIT_FILED.HOOK_STATE_E) == 0) != ((bits & (uint)CONTROL_BIT_FILED.HOOK_SWITCH_E) == 0))
                {
-                   bool hookOff = false;
                    if ((uint)CONTROL_BIT_FILED.HOOK_SWITCH_E == (bits & (uint)CONTROL_BIT_FILED.HOOK_SWITCH_E))
                    {
-                       hookOff = false;
-                       gui_OnHook(hookOff);
-                       hookOff = true;
-                       gui_OnHook(hookOff);
+                       gui_OnHook(false);
+                       gui_OnHook(true);
                    }
                }
            }

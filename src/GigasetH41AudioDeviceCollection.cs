@@ -81,11 +81,11 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
 
             try
             {
-                ((IAudioVolumeControlCollection)deviceCollection).Initialize(name);
+                deviceCollection.Initialize(name);
 
                 try
                 {
-                    int count = ((IAudioVolumeControlCollection)deviceCollection).Count;
+                    int count = deviceCollection.Count;
 
                     IAudioVolumeControl render = null;
                     IAudioVolumeControl capture = null;
@@ -108,7 +108,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
                         {
                             // Results that are not IAudioVolumeControl become null through the
                             // as-cast and are skipped.
-                            IAudioVolumeControl ctrl = ((IAudioVolumeControlCollection)deviceCollection).GetAudioVolumeControl(i) as IAudioVolumeControl;
+                            IAudioVolumeControl ctrl = deviceCollection.GetAudioVolumeControl(i) as IAudioVolumeControl;
                             
                             if (null != ctrl)
                             {
@@ -134,7 +134,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins.Gigaset.H41
                 }
                 finally
                 {
-                    ((IAudioVolumeControlCollection)deviceCollection).UnInitialize();
+                    deviceCollection.UnInitialize();
                 }
             }
             finally
